@@ -32,7 +32,7 @@ namespace Jalvavik.Api.Alerts.Repository
         public async Task<bool> InsertAsync(AlertEntity alert)
         {
             // On PostgreSQL the payload text is cast to jsonb; other drivers insert it as is.
-            string jsonCast = _dbDriverOptions.DriverType == UnitOfWorkDriverType.Npgsql ? "::jsonb" : "";
+            string jsonCast = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
 
             string query = @$"
             INSERT INTO Alert (Id, ProjectId, Audience, WorkspaceId, AccountId, Severity, Category, Title, Message, Payload, ExpiresAt, CreatedAt, UpdatedAt)
@@ -146,7 +146,7 @@ namespace Jalvavik.Api.Alerts.Repository
             string readValue = read ? "@Now" : "NULL";
             string dismissedValue = read ? "NULL" : "@Now";
 
-            string query = _dbDriverOptions.DriverType == UnitOfWorkDriverType.Npgsql
+            string query = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql
                 ? @$"
                 INSERT INTO AlertState (AlertId, AccountId, ReadAt, DismissedAt, UpdatedAt)
                 VALUES (@AlertId, @AccountId, {readValue}, {dismissedValue}, @Now)
