@@ -18,12 +18,14 @@ public class ExampleAuthConfigurator : BaseApiAuthConfigurator<ExamplePermission
     /// </summary>
     public static IConfiguration Settings { get; set; } = new ConfigurationManager();
 
-    public UnitOfWorkDriverType DriverType => Settings.GetValue<UnitOfWorkDriverType>("Alerts:Driver");
+    private readonly IConfiguration _settings = Settings;
+
+    public UnitOfWorkDriverType DriverType => _settings.GetValue<UnitOfWorkDriverType>("Alerts:Driver");
 
     public void ConfigureUnitOfWorkProvider(ApiUnitOfWorkOptions options)
     {
         options.DriverType = DriverType;
-        options.ConnectionString = Settings[$"Alerts:ConnectionStrings:{DriverType}"];
+        options.ConnectionString = _settings[$"Alerts:ConnectionStrings:{DriverType}"];
     }
 }
 

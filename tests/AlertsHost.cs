@@ -16,9 +16,21 @@ using Microsoft.Extensions.Logging;
 namespace Jalvavik.Api.Alerts.Tests;
 
 /// <summary>The example host on one database, with its log kept and tokens added at run time.</summary>
-public class AlertsHost(string driver) : WebApplicationFactory<Program>
+public class AlertsHost(string driver) : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public ConcurrentQueue<string> Logs { get; } = new();
+
+    /// <summary>
+    /// As a test fixture, the host starts first and lets its cleanup job's purge at start pass, so
+    /// that the purge cannot take what the tests write next.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        _ = Services;
+        await Task.Delay(TimeSpan.FromSeconds(2));
+    }
+
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
