@@ -3,6 +3,7 @@ using System.Data;
 using System.Net.Http.Headers;
 using Dapper.Transaction;
 using Jalvavik.Api.Alerts.Abstract;
+using Jalvavik.Api.Alerts.Dto;
 using Jalvavik.Api.Alerts.Services;
 using Jalvavik.Api.Data;
 using Microsoft.AspNetCore.Hosting;
@@ -31,6 +32,12 @@ public class AlertsHost(string driver) : WebApplicationFactory<Program>, IAsyncL
     }
 
     Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+
+    public static string Id() => Guid.NewGuid().ToString();
+
+    public static AlertContent Content(ApiAlertSeverity severity = ApiAlertSeverity.Warning, string category = "domain",
+        string title = "Title", string message = "Message", string? payload = "{\"a\":1}", DateTime? expiresAt = null)
+        => new() { Severity = severity, Category = category, Title = title, Message = message, Payload = payload, ExpiresAt = expiresAt };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

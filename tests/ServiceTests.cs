@@ -5,17 +5,13 @@ using Jalvavik.Api.Alerts.Services;
 using Jalvavik.Api.Core.Enums;
 using Jalvavik.Api.Core.Response;
 
+using static Jalvavik.Api.Alerts.Tests.AlertsHost;
+
 namespace Jalvavik.Api.Alerts.Tests;
 
 /// <summary>Host code's calls: publish, retract, purge, and the cleanup job.</summary>
 public abstract class ServiceTests<THost>(THost host) : IClassFixture<THost> where THost : AlertsHost, new()
 {
-    internal static string Id() => Guid.NewGuid().ToString();
-
-    internal static AlertContent Content(ApiAlertSeverity severity = ApiAlertSeverity.Warning, string category = "domain",
-        string title = "Title", string message = "Message", string? payload = "{\"a\":1}", DateTime? expiresAt = null)
-        => new() { Severity = severity, Category = category, Title = title, Message = message, Payload = payload, ExpiresAt = expiresAt };
-
     public class StoredAlert
     {
         public string Audience { get; set; } = "";
