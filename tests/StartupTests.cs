@@ -2,9 +2,9 @@ using System.Collections.Concurrent;
 using AlertsExample;
 using Jalvavik.Api.Alerts.Dependency;
 using Jalvavik.Api.Core.Exceptions;
-using Microsoft.AspNetCore.Builder;
 using Jalvavik.Monitoring;
 using Jalvavik.Monitoring.Abstract;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -23,13 +23,15 @@ public abstract class MigrationTests<THost>(THost host) : IClassFixture<THost> w
         {
             _ = first.Services;
             Assert.Contains("Information: Applied the init script, recorded in AlertsMigrationHistory", first.Logs);
+            Assert.DoesNotContain(first.Logs, l => l.StartsWith("Error"));
         }
         using var second = new THost();
         _ = second.Services;
 
         Assert.DoesNotContain(second.Logs, l => l.Contains("init script") || l.StartsWith("Error"));
         Assert.Equal(["Init"], await second.QueryAsync<string>("SELECT Name FROM AlertsMigrationHistory"));
-        Assert.Equal(0, (await second.QueryAsync<int>("SELECT COUNT(*) FROM Alert a JOIN AlertState s ON s.AlertId = a.Id")).Single());
+        // Both alerts tables exist.
+        Assert.Equal([0], await second.QueryAsync<int>("SELECT COUNT(*) FROM Alert a JOIN AlertState s ON s.AlertId = a.Id"));
     }
 }
 
