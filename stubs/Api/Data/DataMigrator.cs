@@ -2,6 +2,7 @@
 // MigrationTableName records that the init script ran, so it runs once per database.
 using System.Data;
 using Dapper;
+using Dapper.Transaction;
 using Jalvavik.Monitoring.Abstract;
 
 namespace Jalvavik.Api.Data.Migration;
@@ -31,18 +32,16 @@ public abstract class BaseDapperDataMigrator : IApiDataMigrator<IDbTransaction>
 
     public void ApplyMigrations(IServiceProvider serviceProvider, IDbTransaction transaction)
     {
-        var connection = transaction.Connection!;
-        connection.Execute($"CREATE TABLE IF NOT EXISTS {MigrationTableName} (Name VARCHAR(100) PRIMARY KEY, AppliedAt {DateTimeType} NOT NULL)",
-            transaction: transaction);
-        if (connection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {MigrationTableName} WHERE Name = @Name",
+        transaction.Execute($"CREATE TABLE IF NOT EXISTS {MigrationTableName} (Name VARCHAR(100) PRIMARY KEY, AppliedAt {DateTimeType} NOT NULL)");
+        if (transaction.Connection!.ExecuteScalar<int>($"SELECT COUNT(*) FROM {MigrationTableName} WHERE Name = @Name",
                 new { Name = InitScriptName }, transaction) > 0)
         {
             return;
         }
 
         ApplyInitScript(transaction);
-        connection.Execute($"INSERT INTO {MigrationTableName} (Name, AppliedAt) VALUES (@Name, @AppliedAt)",
-            new { Name = InitScriptName, AppliedAt = DateTime.UtcNow }, transaction);
+        transaction.Execute($"INSERT INTO {MigrationTableName} (Name, AppliedAt) VALUES (@Name, @AppliedAt)",
+            new { Name = InitScriptName, AppliedAt = DateTime.UtcNow });
         Monitoring.LogInformation($"Applied the init script, recorded in {MigrationTableName}");
     }
 }
