@@ -52,8 +52,10 @@ public abstract class ApiTests<THost>(THost host) : IClassFixture<THost> where T
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
+    private static string[] Titles(JsonNode list) => list["items"]!.AsArray().Select(a => (string)a!["title"]!).ToArray();
+
     private static async Task<string[]> TitlesAsync(HttpClient client, string query = "")
-        => (await GetAsync(client, "/api/alerts/list" + query))["items"]!.AsArray().Select(a => (string)a!["title"]!).ToArray();
+        => Titles(await GetAsync(client, "/api/alerts/list" + query));
 
     private static async Task<int> UnreadCountAsync(HttpClient client)
         => (int)(await GetAsync(client, "/api/alerts/unreadCount"))["response"]!["unreadCount"]!;
@@ -68,7 +70,7 @@ public abstract class ApiTests<THost>(THost host) : IClassFixture<THost> where T
 
         var list = await GetAsync(s.Account1, "/api/alerts/list");
 
-        Assert.Equal(["a1", "w2", "w1", "project"], list["items"]!.AsArray().Select(a => (string)a!["title"]!));
+        Assert.Equal(["a1", "w2", "w1", "project"], Titles(list));
         Assert.Equal(4, (int)list["totalCount"]!);
         Assert.Equal(("Account", "Info", s.W1), ((string)list["items"]![0]!["audience"]!, (string)list["items"]![0]!["severity"]!,
             (string)list["items"]![0]!["workspaceId"]!));
@@ -136,7 +138,7 @@ public abstract class ApiTests<THost>(THost host) : IClassFixture<THost> where T
         Assert.Equal(["a1", "project"], await TitlesAsync(s.Account1, "?severity=Info"));
 
         var page = await GetAsync(s.Account1, "/api/alerts/list?begin=1&count=2");
-        Assert.Equal(["w2", "w1"], page["items"]!.AsArray().Select(a => (string)a!["title"]!));
+        Assert.Equal(["w2", "w1"], Titles(page));
         Assert.Equal(4, (int)page["totalCount"]!);
         Assert.Equal(["a1"], await TitlesAsync(s.Account1, "?count=0"));
         Assert.Equal(100, (int)(await GetAsync(s.Account1, "/api/alerts/list?count=1000"))["count"]!);
