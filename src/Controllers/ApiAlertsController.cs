@@ -27,7 +27,7 @@ namespace Jalvavik.Api.Alerts.Controllers
     [ProducesResponseType(typeof(IApiResponseMessage), StatusCodes.Status401Unauthorized)]
     [ProducesResponseType(typeof(IApiResponseMessage), StatusCodes.Status403Forbidden)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
-    [UnitOfWork<IDbTransaction>(dbKey: "ApiAlertsUnitOfWork")]
+    [UnitOfWork<IDbTransaction>(dbKey: ApiAlertsConsts.UnitOfWorkName)]
     public class ApiAlertsController : BaseTokenProtectedController
     {
         /// <summary>

@@ -51,7 +51,7 @@ namespace Jalvavik.Api.Alerts.Dependency
 
             // The key must match the one the unit of work uses to find its driver options; the
             // lambda captures the driver chosen above.
-            services.AddKeyedSingleton<ApiUnitOfWorkDbDriverOptions>("ApiAlertsDbDriverOptions",
+            services.AddKeyedSingleton<ApiUnitOfWorkDbDriverOptions>(ApiAlertsConsts.DbDriverOptions,
                 (serviceProvider, serviceKey) => new ApiUnitOfWorkDbDriverOptions
                 {
                     DriverType = apiAuthConfigurator.DriverType
@@ -61,7 +61,7 @@ namespace Jalvavik.Api.Alerts.Dependency
             {
                 // This key is shared by the controller attribute, the cleanup job and the
                 // migration check; all must use the same string to reach this unit of work.
-                o.Key = "ApiAlertsUnitOfWork";
+                o.Key = ApiAlertsConsts.UnitOfWorkName;
                 apiAuthConfigurator.ConfigureUnitOfWorkProvider(o);
             });
 
@@ -71,11 +71,11 @@ namespace Jalvavik.Api.Alerts.Dependency
             {
                 case UnitOfWorkDriverType.MySql:
                     services.AddKeyedTransient<IApiDataMigrator<IDbTransaction>, ApiAlertsDataMySqlMigrator>(
-                        "ApiAlertsDbMigrator");
+                        ApiAlertsConsts.DbMigratorName);
                     break;
                 case UnitOfWorkDriverType.PostgreSql:
                     services.AddKeyedTransient<IApiDataMigrator<IDbTransaction>, ApiAlertsDataPostgreSqlMigrator>(
-                        "ApiAlertsDbMigrator");
+                        ApiAlertsConsts.DbMigratorName);
                     break;
                 default:
                     throw new ApiFatalException($"Unexpected driver type {apiAuthConfigurator.DriverType}");
@@ -142,9 +142,9 @@ namespace Jalvavik.Api.Alerts.Dependency
                 if (!skipMigrationCheck)
                 {
                     var apiUnitOfWork = serviceProvider.GetRequiredKeyedService<IUnitOfWork<IDbTransaction>>(
-                        "ApiAlertsUnitOfWork");
+                        ApiAlertsConsts.UnitOfWorkName);
                     var dataMigrator = serviceProvider
-                        .GetRequiredKeyedService<IApiDataMigrator<IDbTransaction>>("ApiAlertsDbMigrator");
+                        .GetRequiredKeyedService<IApiDataMigrator<IDbTransaction>>(ApiAlertsConsts.DbMigratorName);
                     try
                     {
                         // Migrations run inside the active transaction and are committed together,

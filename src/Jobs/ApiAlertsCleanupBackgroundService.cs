@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Jalvavik.Api.Alerts.Abstract;
 using Jalvavik.Api.Alerts.Services;
 using Jalvavik.Api.Data;
 using Jalvavik.Monitoring.Abstract;
@@ -67,7 +68,7 @@ namespace Jalvavik.Api.Alerts.Jobs
             using var scope = _serviceProvider.CreateScope();
 
             var unitOfWork = scope.ServiceProvider.GetRequiredKeyedService<IUnitOfWork<IDbTransaction>>(
-                "ApiAlertsUnitOfWork");
+                ApiAlertsConsts.UnitOfWorkName);
 
             try
             {

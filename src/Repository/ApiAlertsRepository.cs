@@ -23,7 +23,7 @@ namespace Jalvavik.Api.Alerts.Repository
         private readonly IUnitOfWork<IDbTransaction> _unitOfWork;
         private readonly ApiUnitOfWorkDbDriverOptions _dbDriverOptions;
 
-        public ApiAlertsRepository([FromKeyedServices("ApiAlertsUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork, [FromKeyedServices("ApiAlertsDbDriverOptions")] ApiUnitOfWorkDbDriverOptions dbDriverOptions)
+        public ApiAlertsRepository([FromKeyedServices(ApiAlertsConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork, [FromKeyedServices(ApiAlertsConsts.DbDriverOptions)] ApiUnitOfWorkDbDriverOptions dbDriverOptions)
         {
             _unitOfWork = unitOfWork;
             _dbDriverOptions = dbDriverOptions;
