@@ -19,7 +19,7 @@ namespace Jalvavik.Api.Alerts.Jobs
     {
         private readonly IServiceProvider _serviceProvider;
         private readonly IMonitoringService<ApiAlertsCleanupBackgroundService> _monitoring;
-        private readonly TimeSpan _cleanupInterval = TimeSpan.FromMinutes(60);
+        private readonly TimeSpan _cleanupInterval = TimeSpan.FromMinutes(ApiAlertsConsts.CleanupIntervalMinutes);
 
         /// <summary>
         /// Instantiates <see cref="ApiAlertsCleanupBackgroundService"/> instance.
@@ -82,7 +82,7 @@ namespace Jalvavik.Api.Alerts.Jobs
                 {
                     _monitoring.LogInformation(
                         $"Deleted {result.Response.DeletedCount} alert(s) that expired more than " +
-                        "7 days ago.");
+                        $"{ApiAlertsConsts.ExpiredRetentionDays} days ago.");
                 }
             }
             catch (Exception ex)

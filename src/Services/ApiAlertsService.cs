@@ -55,7 +55,7 @@ namespace Jalvavik.Api.Alerts.Services
         {
             // Expired alerts are kept for seven days before deletion; e.g. a purge at noon on the
             // 10th removes alerts that expired before noon on the 3rd.
-            DateTime cutoff = DateTime.UtcNow.AddDays(-7);
+            DateTime cutoff = DateTime.UtcNow.AddDays(-ApiAlertsConsts.ExpiredRetentionDays);
             int deleted = await _apiAlertsRepository.DeleteExpiredBeforeAsync(cutoff);
             return ApiResponseFactory.Create(ResponseErrorCode.None, new PurgeAlertsResponse { DeletedCount = deleted });
         }
@@ -81,7 +81,7 @@ namespace Jalvavik.Api.Alerts.Services
                 Title = content.Title,
                 Message = content.Message,
                 Payload = content.Payload,
-                ExpiresAt = content.ExpiresAt ?? now.AddDays(90),
+                ExpiresAt = content.ExpiresAt ?? now.AddDays(ApiAlertsConsts.DefaultTtlDays),
                 CreatedAt = now,
                 UpdatedAt = now
             };
@@ -100,7 +100,7 @@ namespace Jalvavik.Api.Alerts.Services
             // Negative offsets become 0 and the page size is held between 1 and 100, so a count of
             // 0 still returns one item.
             begin = Math.Max(begin, 0);
-            count = Math.Clamp(count, 1, 100);
+            count = Math.Clamp(count, 1, ApiAlertsConsts.MaxPageSize);
 
             AlertQueryFilter filter = ToFilter(viewer);
             filter.UnreadOnly = unreadOnly;
@@ -186,8 +186,8 @@ namespace Jalvavik.Api.Alerts.Services
             // Rejects undefined numeric severities, which would otherwise be stored through
             // ToString as a number.
             if (!Enum.IsDefined(content.Severity)) return "Severity is not valid";
-            if (!content.Category.IsValidStr() || content.Category.Length > 100) return "Category is required and must not exceed 100 characters";
-            if (!content.Title.IsValidStr() || content.Title.Length > 255) return "Title is required and must not exceed 255 characters";
+            if (!content.Category.IsValidStr() || content.Category.Length > ApiAlertsConsts.CategoryMaxLength) return "Category is required and must not exceed 100 characters";
+            if (!content.Title.IsValidStr() || content.Title.Length > ApiAlertsConsts.TitleMaxLength) return "Title is required and must not exceed 255 characters";
             if (!content.Message.IsValidStr()) return "Message is required";
             if (content.Payload != null && !IsValidJson(content.Payload)) return "Payload must be a valid JSON document";
             return null;
