@@ -80,7 +80,7 @@ namespace Jalvavik.Api.Alerts.Repository
 
             string query = @$"
             SELECT COUNT(*)
-            FROM Alert a LEFT JOIN AlertState s ON s.AlertId = a.Id AND s.AccountId = @AccountId
+            FROM {AlertWithViewerState}
             WHERE " + where;
 
             return await _unitOfWork.ReadAsync(async transaction => await transaction.ExecuteScalarAsync<int>(query, parameters));
@@ -101,7 +101,7 @@ namespace Jalvavik.Api.Alerts.Repository
             // can actually see.
             string query = @$"
             SELECT a.Id
-            FROM Alert a LEFT JOIN AlertState s ON s.AlertId = a.Id AND s.AccountId = @AccountId
+            FROM {AlertWithViewerState}
             WHERE " + where;
 
             var unreadIds = await _unitOfWork.ReadAsync(async transaction => (await transaction.QueryAsync<string>(query, parameters)).ToList());
@@ -130,7 +130,7 @@ namespace Jalvavik.Api.Alerts.Repository
             parameters["AlertId"] = alertId;
             string query = @$"
             SELECT COUNT(*)
-            FROM Alert a LEFT JOIN AlertState s ON s.AlertId = a.Id AND s.AccountId = @AccountId
+            FROM {AlertWithViewerState}
             WHERE a.Id = @AlertId AND " + where;
 
             return await _unitOfWork.ReadAsync(async transaction => await transaction.ExecuteScalarAsync<int>(query, parameters)) > 0;
